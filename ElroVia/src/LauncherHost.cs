@@ -26,7 +26,7 @@ internal static class LauncherHost
         string result = "error";
         try
         {
-            string original = new DirectoryInfo(Release).Name;
+            string releaseVersion = new DirectoryInfo(Release).Name;
             ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe"),
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + Path.Combine(Release, "update-dorviro.ps1") + "\" -UpdateOnly");
             psi.EnvironmentVariables["DORVIRO_INSTALL_ROOT"] = Root;
@@ -37,7 +37,7 @@ internal static class LauncherHost
                 p.WaitForExit();
                 // The update script can change current.json; comparing its version with this
                 // release's folder name tells a fresh install from an already current one.
-                if (p.ExitCode == 0) result = Current() != original ? "installed" : "current";
+                if (p.ExitCode == 0) result = Current() != releaseVersion ? "installed" : "current";
             }
         }
         catch (Exception) {}
@@ -73,23 +73,23 @@ internal static class LauncherHost
                     client.ReceiveTimeout = 1500; client.SendTimeout = 1500;
                     using (NetworkStream stream = client.GetStream())
                     {
-                        StringBuilder line = new StringBuilder();
-                        while (line.Length < 1024 && (readByte = stream.ReadByte()) > 0 && readByte != 10) line.Append((char)readByte);
-                        int newlines = 0;
+                        StringBuilder requestLine = new StringBuilder();
+                        while (requestLine.Length < 1024 && (readByte = stream.ReadByte()) > 0 && readByte != 10) requestLine.Append((char)readByte);
+                        int headerLineLength = 0;
                         // Drains the headers up to the blank line: the counter resets on each LF
                         // and ignores CR, so two LFs with only CRs between them end the loop. At
                         // most 8192 bytes are read.
                         for (int i = 0; i < 8192 && (readByte = stream.ReadByte()) > 0; i++)
                         {
-                            if (readByte == 10 && newlines == 0) break;
-                            newlines = readByte == 10 ? 0 : readByte == 13 ? newlines : newlines + 1;
+                            if (readByte == 10 && headerLineLength == 0) break;
+                            headerLineLength = readByte == 10 ? 0 : readByte == 13 ? headerLineLength : headerLineLength + 1;
                         }
-                        string[] parts = line.ToString().Split(' ');
-                        string request = parts.Length == 3 ? parts[1] : "";
+                        string[] parts = requestLine.ToString().Split(' ');
+                        string target = parts.Length == 3 ? parts[1] : "";
                         // The token is the first path segment; Substring skips "/" + token + "/",
                         // so "/<token>/check?x=1" yields "check". Requests without the token or
                         // not GET get an empty action and a 404.
-                        string action = request.StartsWith("/" + Token + "/", StringComparison.Ordinal) && parts[0] == "GET" ? request.Substring(Token.Length + 2).Split('?')[0] : "";
+                        string action = target.StartsWith("/" + Token + "/", StringComparison.Ordinal) && parts[0] == "GET" ? target.Substring(Token.Length + 2).Split('?')[0] : "";
                         string response = "";
                         bool restart = false;
                         lock (Gate)
