@@ -22,8 +22,6 @@ internal static class Launcher
         using (Form window = new Form())
         using (Process process = new Process())
         {
-            Label message;
-            ProgressBar progress;
             window.Text = "DORVIRO";
             window.ClientSize = new Size(390, 105);
             window.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -33,8 +31,8 @@ internal static class Launcher
             // With no control box, the window cannot be closed by the user, only by the exit
             // handler or a start failure.
             window.ControlBox = false;
-            message = new Label { Left = 16, Top = 19, Width = 358, Height = 25, Text = "Проверяем обновления лаунчера…" };
-            progress = new ProgressBar { Left = 16, Top = 55, Width = 358, Height = 17, Style = ProgressBarStyle.Marquee };
+            Label message = new Label { Left = 16, Top = 19, Width = 358, Height = 25, Text = "Проверяем обновления лаунчера…" };
+            ProgressBar progress = new ProgressBar { Left = 16, Top = 55, Width = 358, Height = 17, Style = ProgressBarStyle.Marquee };
             window.Controls.Add(message);
             window.Controls.Add(progress);
             process.StartInfo = new ProcessStartInfo
